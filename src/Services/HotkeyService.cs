@@ -28,6 +28,14 @@ namespace ScreenTranslator.Services
         private const int IdToggleOverlay = 9003;
         private const int IdEscapeOverlay = 9004;
 
+        /// <summary>
+        /// RegisterHotKey modifier flags, as stored in HotkeyConfig.Modifiers.
+        /// </summary>
+        public const uint MOD_ALT = 0x1;
+        public const uint MOD_CONTROL = 0x2;
+        public const uint MOD_SHIFT = 0x4;
+        public const uint MOD_WIN = 0x8;
+
         private readonly LoggingService _logger;
         private readonly SettingsService _settings;
         private HwndSource _hwndSource;

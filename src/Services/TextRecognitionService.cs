@@ -23,6 +23,7 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using ScreenTranslator.Models;
+using Point = System.Drawing.Point;
 
 namespace ScreenTranslator.Services
 {

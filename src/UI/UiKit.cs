@@ -279,7 +279,7 @@ namespace ScreenTranslator.UI
 
             // The icon's stroke starts on the secondary text brush, and the hover handlers
             // re-point it so it brightens.
-            var icon = VectorIcons.CreateIcon(iconGeometry, 15, "TextSecondaryBrush", strokeWidth: 1.75);
+            var icon = VectorIcons.CreateIcon(iconGeometry, 15, "TextSecondaryBrush", strokeThickness: 1.75);
             icon.HorizontalAlignment = HorizontalAlignment.Center;
             icon.VerticalAlignment = VerticalAlignment.Center;
             border.Child = icon;
@@ -448,7 +448,7 @@ namespace ScreenTranslator.UI
 
             // A V-shaped stroke through three points, drawn in the secondary brush on the button's
             // right.
-            var chevron = VectorIcons.CreateIcon("M 6 9 L 12 15 L 18 9", 13, "TextSecondaryBrush", strokeWidth: 1.75);
+            var chevron = VectorIcons.CreateIcon("M 6 9 L 12 15 L 18 9", 13, "TextSecondaryBrush", strokeThickness: 1.75);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 1);
             buttonGrid.Children.Add(chevron);
