@@ -200,9 +200,10 @@ namespace ScreenTranslator.Services
 
                     if (enable)
                     {
-                        // When the entry assembly's location is null, the process's main module
+                        // The process's own executable is used, because the entry assembly is a
+                        // .dll that Windows cannot start. When its path is null, the main module
                         // path is used instead. If both are unavailable, no value is written.
-                        string? exePath = System.Reflection.Assembly.GetEntryAssembly()?.Location
+                        string? exePath = System.Environment.ProcessPath
                                           ?? ProcessExecutablePath();
                         if (!string.IsNullOrEmpty(exePath))
                         {
