@@ -76,8 +76,6 @@ namespace ScreenTranslator.Services
                 return cached!;
             }
 
-            string src = string.IsNullOrWhiteSpace(sourceLang) ? "auto" : sourceLang.Trim();
-            string tgt = string.IsNullOrWhiteSpace(targetLang) ? "ru" : targetLang.Trim();
             int timeoutSeconds = _settings.Current.RequestTimeoutSeconds;
             var sw = Stopwatch.StartNew();
 
@@ -89,10 +87,10 @@ namespace ScreenTranslator.Services
             {
                 (string translated, string detected) = provider switch
                 {
-                    TranslationProviderType.MyMemory => await TranslateMyMemoryAsync(text, src, tgt, timeoutCts.Token),
-                    TranslationProviderType.DeepL => await TranslateDeepLAsync(text, src, tgt, timeoutCts.Token),
-                    TranslationProviderType.OpenAiCompatible => await TranslateOpenAiAsync(text, src, tgt, timeoutCts.Token),
-                    _ => await TranslateGoogleGtxAsync(text, src, tgt, timeoutCts.Token)
+                    TranslationProviderType.MyMemory => await TranslateMyMemoryAsync(text, sourceLang, targetLang, timeoutCts.Token),
+                    TranslationProviderType.DeepL => await TranslateDeepLAsync(text, sourceLang, targetLang, timeoutCts.Token),
+                    TranslationProviderType.OpenAiCompatible => await TranslateOpenAiAsync(text, sourceLang, targetLang, timeoutCts.Token),
+                    _ => await TranslateGoogleGtxAsync(text, sourceLang, targetLang, timeoutCts.Token)
                 };
 
                 translated = translated.Trim();
@@ -103,7 +101,7 @@ namespace ScreenTranslator.Services
                     TranslatedText = translated,
                     TranslatedLines = translated.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList(),
                     DetectedSourceLanguage = detected,
-                    TargetLanguage = tgt,
+                    TargetLanguage = targetLang,
                     Provider = provider
                 };
             }

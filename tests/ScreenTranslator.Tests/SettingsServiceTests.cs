@@ -97,7 +97,7 @@ namespace ScreenTranslator.Tests
         }
 
         [Fact]
-        public void KeyFromAnotherProfile_ReadsAsEmpty()
+        public void DamagedKey_ReadsAsEmpty()
         {
             using var folder = new TempFolder();
             var settings = new SettingsService(null, folder.File("settings.json"));
