@@ -82,16 +82,9 @@ namespace ScreenTranslator
         /// </summary>
         private void ApplyTrayMenuTheme()
         {
-            System.Drawing.Color back = ToDrawingColor(ThemeManager.GetBrush("CardBgBrush"));
-            System.Drawing.Color fore = ToDrawingColor(ThemeManager.GetBrush("TextPrimaryBrush"));
-            var menu = _trayIcon.ContextMenuStrip;
-            menu.BackColor = back;
-            menu.ForeColor = fore;
-            foreach (System.Windows.Forms.ToolStripItem item in menu.Items)
-            {
-                item.BackColor = back;
-                item.ForeColor = fore;
-            }
+            // The items take the menu's colours, since theirs are ambient properties.
+            _trayIcon.ContextMenuStrip.BackColor = ToDrawingColor(ThemeManager.GetBrush("CardBgBrush"));
+            _trayIcon.ContextMenuStrip.ForeColor = ToDrawingColor(ThemeManager.GetBrush("TextPrimaryBrush"));
         }
 
         private static System.Drawing.Color ToDrawingColor(Brush brush)
