@@ -1,10 +1,12 @@
 /*
  * Sends recognized text to the provider chosen in the settings (Google GTX, MyMemory, DeepL or an
  * OpenAI-compatible chat endpoint) and turns the reply into a TranslationResult. With the cache on,
- * a cached copy answers without a request and every success is stored. Each request runs under the
- * caller's token linked with the configured timeout: the caller's cancellation is thrown, while a
- * timeout, an HTTP error, a network error or an unreadable reply become a failed result with a
- * readable message. Only the provider, the outcome and the time are logged, never the text.
+ * the translation runs (TranslateRecognitionAsync) take a cached copy without a request and store
+ * every success; TranslateAsync always asks the provider, so the settings' check reaches it with
+ * the values just entered. Each request runs under the caller's token linked with the configured
+ * timeout: the caller's cancellation is thrown, while a timeout, an HTTP error, a network error or
+ * an unreadable reply become a failed result with a readable message. Only the provider, the
+ * outcome and the time are logged, never the text.
  */
 using System;
 using System.Collections.Generic;
@@ -50,7 +52,21 @@ namespace ScreenTranslator.Services
         /// </summary>
         public async Task<TranslationResult> TranslateRecognitionAsync(OcrRecognitionResult ocr, CancellationToken ct)
         {
-            TranslationResult result = await TranslateAsync(ocr.FullText, _settings.Current.SourceLanguage, _settings.Current.TargetLanguage, ct);
+            TranslationProviderType provider = _settings.Current.Provider;
+            string sourceLang = _settings.Current.SourceLanguage;
+            string targetLang = _settings.Current.TargetLanguage;
+            bool useCache = _settings.Current.EnableTranslationCache;
+            TranslationResult result;
+            if (useCache && _cache.TryGet(provider, sourceLang, targetLang, ocr.FullText, out TranslationResult? cached))
+            {
+                _logger?.Info("TranslationService", $"{provider}: перевод взят из кэша.");
+                result = cached!;
+            }
+            else
+            {
+                result = await TranslateAsync(ocr.FullText, sourceLang, targetLang, ct);
+                if (useCache) _cache.Put(provider, sourceLang, targetLang, ocr.FullText, result);
+            }
             if (result.Success && result.TranslatedLines.Count == ocr.Lines.Count)
             {
                 for (int i = 0; i < ocr.Lines.Count; i++)
@@ -67,13 +83,6 @@ namespace ScreenTranslator.Services
             if (string.IsNullOrWhiteSpace(text))
             {
                 return Failure(provider, text, "Нет текста для перевода.");
-            }
-
-            bool useCache = _settings.Current.EnableTranslationCache;
-            if (useCache && _cache.TryGet(provider, sourceLang, targetLang, text, out TranslationResult? cached))
-            {
-                _logger?.Info("TranslationService", $"{provider}: перевод взят из кэша.");
-                return cached!;
             }
 
             int timeoutSeconds = _settings.Current.RequestTimeoutSeconds;
@@ -126,7 +135,6 @@ namespace ScreenTranslator.Services
             if (result.Success)
             {
                 _logger?.Info("TranslationService", $"{provider}: перевод выполнен за {result.ElapsedMs} мс.");
-                if (useCache) _cache.Put(provider, sourceLang, targetLang, text, result);
             }
             else
             {

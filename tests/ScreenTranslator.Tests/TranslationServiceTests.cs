@@ -128,13 +128,30 @@ namespace ScreenTranslator.Tests
         [Fact]
         public async Task RepeatedRequest_IsAnsweredFromCacheWithoutRequest()
         {
-            TranslationResult first = await _translator.TranslateAsync("Screen text", "auto", "ru", CancellationToken.None);
-            TranslationResult second = await _translator.TranslateAsync("Screen text", "auto", "ru", CancellationToken.None);
+            var ocr = new OcrRecognitionResult { Success = true, FullText = "Screen text", Lines = new List<RecognizedTextLine> { new RecognizedTextLine { Text = "Screen text" } } };
+
+            TranslationResult first = await _translator.TranslateRecognitionAsync(ocr, CancellationToken.None);
+            TranslationResult second = await _translator.TranslateRecognitionAsync(ocr, CancellationToken.None);
 
             Assert.False(first.FromCache);
             Assert.True(second.FromCache);
             Assert.Equal(first.TranslatedText, second.TranslatedText);
             Assert.Equal(1, _servers.RequestCount);
+        }
+
+        [Fact]
+        public async Task ProviderCheck_SendsEveryRequestDespiteCache()
+        {
+            _settings.Current.ProviderName = nameof(TranslationProviderType.DeepL);
+            _settings.SetDeepLApiKey("0f1e2d3c-test:fx");
+
+            TranslationResult first = await _translator.TranslateAsync("Save settings", "en", "ru", CancellationToken.None);
+            _settings.Current.DeepLUseFreeEndpoint = false;
+            TranslationResult second = await _translator.TranslateAsync("Save settings", "en", "ru", CancellationToken.None);
+
+            Assert.True(first.Success, first.ErrorMessage);
+            Assert.Contains("HTTP 403", second.ErrorMessage);
+            Assert.Equal(2, _servers.RequestCount);
         }
 
         [Fact]
