@@ -46,6 +46,8 @@ namespace ScreenTranslator.Tests
             Assert.Equal(8, s.RequestTimeoutSeconds);
             Assert.Equal("Ctrl+Shift+A", s.RegionHotkey.ToReadableString());
             Assert.Equal("Ctrl+Shift+H", s.ToggleOverlayHotkey.ToReadableString());
+            Assert.True(s.MinimizeToTrayOnClose);
+            Assert.Equal("https://api.openai.com/v1/chat/completions", s.OpenAiEndpoint);
         }
 
         [Fact]
