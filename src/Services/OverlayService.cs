@@ -336,10 +336,10 @@ namespace ScreenTranslator.Services
         {
             EnsureOnUiThread(() =>
             {
-                if (_overlayWindow != null && _overlayWindow.Visibility == System.Windows.Visibility.Visible)
+                if (_overlayWindow != null)
                 {
-                    // Sets Opacity to 1 whenever the window is visible, even if Prepare left it
-                    // unchanged.
+                    // Sets Opacity to 1 even if Prepare left it unchanged or the window was hidden
+                    // in between, so a later show never reuses an invisible window.
                     _overlayWindow.Opacity = 1.0;
                 }
             });
