@@ -227,9 +227,12 @@ namespace ScreenTranslator.Services
             finally
             {
                 // Runs on every exit, including the early return after a failed OCR, so IsBusy
-                // never stays set.
-                IsBusy = false;
-                UpdateEscapeHookState();
+                // never stays set. A run replaced by a newer one leaves both to the newer run.
+                if (_activeCts == null || _activeCts == cts)
+                {
+                    IsBusy = false;
+                    UpdateEscapeHookState();
+                }
             }
         }
 
@@ -342,8 +345,11 @@ namespace ScreenTranslator.Services
             }
             finally
             {
-                IsBusy = false;
-                UpdateEscapeHookState();
+                if (_activeCts == null || _activeCts == cts)
+                {
+                    IsBusy = false;
+                    UpdateEscapeHookState();
+                }
             }
         }
 
