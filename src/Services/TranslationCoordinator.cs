@@ -159,9 +159,10 @@ namespace ScreenTranslator.Services
             if (!NativeMethods.GetCursorPos(out NativeMethods.POINT pt)) return;
             Point cursorPos = new Point(pt.X, pt.Y);
 
-            // Cancels and disposes any previous run's token source; the local cts keeps this run's
-            // token for the whole method.
+            // Cancels and disposes any previous run's token source. The token is read at once,
+            // since a newer run may dispose this run's source before the method ends.
             CancellationTokenSource cts = ResetActiveOperation();
+            CancellationToken token = cts.Token;
             IsBusy = true;
             LastStatusMessage = "Распознавание текста под курсором...";
             UpdateEscapeHookState();
@@ -186,7 +187,7 @@ namespace ScreenTranslator.Services
                     cursorPos,
                     () => _overlay.PrepareForScreenCapture(),
                     () => _overlay.RestoreAfterScreenCapture(),
-                    cts.Token), cts.Token);
+                    token), token);
 
                 // Stored before the success check, so a repeat reuses this area even after a
                 // failed OCR.
@@ -210,7 +211,7 @@ namespace ScreenTranslator.Services
                 _overlay.ShowLoadingState(ocrRes.CapturedScreenRect, "Перевод распознанного текста...");
 
                 // Перевод
-                await CompleteTranslationAndShowOverlayAsync(ocrRes, cts.Token);
+                await CompleteTranslationAndShowOverlayAsync(ocrRes, token);
             }
             catch (OperationCanceledException)
             {
@@ -299,6 +300,7 @@ namespace ScreenTranslator.Services
             // Uses the same cancel-then-replace step as the cursor path, so a newer run always
             // stops an older one.
             CancellationTokenSource cts = ResetActiveOperation();
+            CancellationToken token = cts.Token;
             IsBusy = true;
             // Recorded before capture, so a repeat reuses this area even if OCR fails.
             _lastRegionRect = physicalRect;
@@ -314,7 +316,7 @@ namespace ScreenTranslator.Services
                     physicalRect,
                     () => _overlay.PrepareForScreenCapture(),
                     () => _overlay.RestoreAfterScreenCapture(),
-                    cts.Token), cts.Token);
+                    token), token);
 
                 LastCaptureMs = ocrRes.CaptureElapsedMs;
                 LastOcrMs = ocrRes.OcrElapsedMs;
@@ -330,7 +332,7 @@ namespace ScreenTranslator.Services
                 _overlay.ShowLoadingState(ocrRes.CapturedScreenRect, "Перевод распознанного текста...");
 
                 // Переводим и выводим результат
-                await CompleteTranslationAndShowOverlayAsync(ocrRes, cts.Token);
+                await CompleteTranslationAndShowOverlayAsync(ocrRes, token);
             }
             catch (OperationCanceledException)
             {
