@@ -66,7 +66,8 @@ internal sealed class TranslationOverlayWindow : Window
     private Rectangle _currentPhysicalWindowRect;
     /// <summary>
     /// Physical bounds reported as "toolbar". In the status state this is the whole window. It is
-    /// Rectangle.Empty when the toolbar is hidden, so IsPhysicalPointOnToolbar returns false.
+    /// Rectangle.Empty, and stays without size when moved, while the toolbar is hidden, so
+    /// IsPhysicalPointOnToolbar returns false.
     /// </summary>
     private Rectangle _currentToolbarPhysicalRect;
     private bool _isDraggingWindow;
@@ -926,6 +927,8 @@ internal sealed class TranslationOverlayWindow : Window
         int dx = current.X - _dragStartCursor.X;
         int dy = current.Y - _dragStartCursor.Y;
 
+        // The toolbar's hit-test rectangle moves by the same step as the window.
+        _currentToolbarPhysicalRect.Offset(_dragStartWindowRect.Left + dx - _currentPhysicalWindowRect.Left, _dragStartWindowRect.Top + dy - _currentPhysicalWindowRect.Top);
         _currentPhysicalWindowRect = new Rectangle(
             _dragStartWindowRect.Left + dx,
             _dragStartWindowRect.Top + dy,
