@@ -1984,7 +1984,8 @@ namespace ScreenTranslator.UI
                 FontSize = 11.5
             };
             logTextBox.SetResourceReference(Control.ForegroundProperty, "TextSecondaryBrush");
-            logTextBox.ScrollToEnd();
+            // The box can scroll only once it is loaded and has its template.
+            logTextBox.Loaded += (s, e) => logTextBox.ScrollToEnd();
             textBoxBorder.Child = logTextBox;
 
             diagStack.Children.Add(textBoxBorder);
