@@ -554,6 +554,10 @@ namespace ScreenTranslator.UI
             };
 
             buttonBorder.MouseLeftButtonUp += (s, e) => { e.Handled = true; };
+            // While the popup is open the button takes no clicks, so the click that closes the
+            // popup from outside does not open it again.
+            popup.Opened += (s, e) => buttonBorder.IsHitTestVisible = false;
+            popup.Closed += (s, e) => buttonBorder.IsHitTestVisible = true;
 
             return buttonBorder;
         }
