@@ -122,6 +122,7 @@ namespace ScreenTranslator.Services
             {
                 // Expansion is considered when the lines touch the edges of the local bounds (0,
                 // 0, width, height), or when nothing was recognized at all.
+                if (ct.IsCancellationRequested) bmp?.Dispose();
                 ct.ThrowIfCancellationRequested();
                 // Расширение с жестким ограничением по разумным размерам тултипов/панелей (не более 920x280)
                 int expandW = Math.Min(920, (int)(baseW * 1.75));
@@ -153,7 +154,18 @@ namespace ScreenTranslator.Services
                     }
                     swExpCapture.Stop();
 
-                    OcrRecognitionResult expResult = await RecognizeBitmapAsync(expBmp, expandedRect, preferredLang, ct);
+                    OcrRecognitionResult expResult;
+                    try
+                    {
+                        expResult = await RecognizeBitmapAsync(expBmp, expandedRect, preferredLang, ct);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // RecognizeBitmapAsync releases the expanded bitmap; the first one is
+                        // released here.
+                        bmp?.Dispose();
+                        throw;
+                    }
                     // The reported capture time is the sum of both screen grabs.
                     expResult.CaptureElapsedMs = swCapture.ElapsedMilliseconds + swExpCapture.ElapsedMilliseconds;
                     expResult.WasExpanded = true;
@@ -430,7 +442,9 @@ namespace ScreenTranslator.Services
             catch (OperationCanceledException)
             {
                 // Cancellation, whether from ThrowIfCancellationRequested or the AsTask token, is
-                // rethrown to the caller instead of becoming a failed result.
+                // rethrown to the caller instead of becoming a failed result. No result takes the
+                // bitmap then, so it is released here.
+                bmp.Dispose();
                 throw;
             }
             catch (Exception ex)
