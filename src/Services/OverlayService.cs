@@ -44,6 +44,10 @@ namespace ScreenTranslator.Services
         /// </summary>
         private bool _isTranslationVisible = true;
         /// <summary>
+        /// Set while the window shows a loading or error status instead of the last translation.
+        /// </summary>
+        private bool _isStatusShown;
+        /// <summary>
         /// Set only by ShowTranslation; the left-click handler compares against it to ignore clicks
         /// that arrive right after a translation appears.
         /// </summary>
@@ -171,6 +175,7 @@ namespace ScreenTranslator.Services
                 _lastTargetPhysicalRect = targetPhysicalRect;
                 EnsureOverlayWindow();
                 _overlayWindow.RenderStatusState(targetPhysicalRect, statusMessage, false, false);
+                _isStatusShown = true;
                 _isTranslationVisible = true;
                 OverlayVisibilityChanged?.Invoke();
             });
@@ -188,6 +193,7 @@ namespace ScreenTranslator.Services
                 _lastTargetPhysicalRect = targetPhysicalRect;
                 EnsureOverlayWindow();
                 _overlayWindow.RenderStatusState(targetPhysicalRect, errorMessage, true, allowRetry);
+                _isStatusShown = true;
                 _isTranslationVisible = true;
                 OverlayVisibilityChanged?.Invoke();
             });
@@ -212,6 +218,7 @@ namespace ScreenTranslator.Services
                 EnsureOverlayWindow();
                 _lastShownUtc = DateTime.UtcNow;
                 _overlayWindow.RenderTranslation(ocr, translation, _settings.Current, _showingOriginalBitmap, _isMoveMode);
+                _isStatusShown = false;
 
                 // A value of zero or less disables auto-hide, and StartAutoHideTimer raises any
                 // positive value below 2 to 2 seconds.
@@ -230,11 +237,11 @@ namespace ScreenTranslator.Services
             {
                 // Does nothing until a translation has been shown in a loaded window; the
                 // capture-exclusion setting is reapplied before re-rendering, so setting changes
-                // take effect here.
+                // take effect here. A loading or error status is not drawn over.
                 if (HasActiveOverlay && _lastOcrResult != null && _lastTranslationResult != null)
                 {
                     _overlayWindow.UpdateExcludeFromCapture(_settings.Current.ExcludeOverlayFromCapture, out _affinityApplied);
-                    _overlayWindow.RenderTranslation(_lastOcrResult, _lastTranslationResult, _settings.Current, _showingOriginalBitmap, _isMoveMode);
+                    if (!_isStatusShown) _overlayWindow.RenderTranslation(_lastOcrResult, _lastTranslationResult, _settings.Current, _showingOriginalBitmap, _isMoveMode);
                 }
             });
         }
