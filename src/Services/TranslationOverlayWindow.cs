@@ -275,13 +275,13 @@ internal sealed class TranslationOverlayWindow : Window
         if (showRetry)
         {
             var btnRetry = CreateToolbarPillButton("Повторить",
-                "M 20 11 A 8 8 0 0 0 5.3 7.5 L 4 9 M 4 4 L 4 9 L 9 9 M 4 13 A 8 8 0 0 0 18.7 16.5 L 20 15 M 20 20 L 20 15 L 15 15",
+                VectorIcons.Refresh,
                 false, () => _onRepeat?.Invoke());
             btnRetry.Margin = new Thickness(10, 0, 0, 0);
             stackPanel.Children.Add(btnRetry);
         }
 
-        var btnCloseStatus = CreateToolbarIconButton("M 6 6 L 18 18 M 18 6 L 6 18", "Закрыть (Esc)", () => _onClose?.Invoke());
+        var btnCloseStatus = CreateToolbarIconButton(VectorIcons.Close, "Закрыть (Esc)", () => _onClose?.Invoke());
         btnCloseStatus.Margin = new Thickness(8, 0, 0, 0);
         stackPanel.Children.Add(btnCloseStatus);
 
@@ -747,18 +747,18 @@ internal sealed class TranslationOverlayWindow : Window
 
         var btnToggle = CreateToolbarPillButton(
             showingOriginal ? "Перевод" : "Оригинал",
-            showingOriginal ? "M 2 12 C 4.5 7 8 4.5 12 4.5 C 16 4.5 19.5 7 22 12 C 19.5 17 16 19.5 12 19.5 C 8 19.5 4.5 17 2 12 Z M 12 9 A 3 3 0 1 0 12 15 A 3 3 0 1 0 12 9 Z" : "M 3 3 L 21 21 M 10.5 6.2 C 11 6.1 11.5 6 12 6 C 16 6 19.5 8.5 22 12 C 21 13.8 19.7 15.3 18.2 16.4 M 6.2 6.3 C 4.4 7.6 3 9.5 2 12 C 4.5 16.5 8 19 12 19 C 13.8 19 15.5 18.5 17 17.6",
+            showingOriginal ? VectorIcons.EyeShow : VectorIcons.EyeHide,
             showingOriginal,
             () => _onToggleOriginal?.Invoke());
         stackPanel.Children.Add(btnToggle);
 
         var btnRetry = CreateToolbarPillButton("Повторить",
-            "M 20 11 A 8 8 0 0 0 5.3 7.5 L 4 9 M 4 4 L 4 9 L 9 9 M 4 13 A 8 8 0 0 0 18.7 16.5 L 20 15 M 20 20 L 20 15 L 15 15",
+            VectorIcons.Refresh,
             false, () => _onRepeat?.Invoke());
         stackPanel.Children.Add(btnRetry);
 
         var btnRegion = CreateToolbarPillButton("Область",
-            "M 4 8 L 4 4 L 8 4 M 16 4 L 20 4 L 20 8 M 20 16 L 20 20 L 16 20 M 8 20 L 4 20 L 4 16 M 9 9 L 15 9 L 15 15 L 9 15 Z",
+            VectorIcons.RegionSelect,
             false, () => _onNewRegion?.Invoke());
         stackPanel.Children.Add(btnRegion);
 
@@ -773,7 +773,7 @@ internal sealed class TranslationOverlayWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         var btnCopy = CreateToolbarPillButtonWithRef(copyLabel,
-            "M 9 9 L 20 9 L 20 20 L 9 20 Z M 5 15 L 4 15 L 4 4 L 15 4 L 15 5",
+            VectorIcons.Copy,
             () =>
             {
                 // An empty translation copies nothing. A clipboard exception is caught, which
@@ -791,19 +791,19 @@ internal sealed class TranslationOverlayWindow : Window
         stackPanel.Children.Add(btnCopy);
 
         var btnToolbarToggle = CreateToolbarPillButton("Без панели",
-            "M 3 3 L 21 21 M 10.5 6.2 C 11 6.1 11.5 6 12 6 C 16 6 19.5 8.5 22 12 C 21 13.8 19.7 15.3 18.2 16.4 M 6.2 6.3 C 4.4 7.6 3 9.5 2 12 C 4.5 16.5 8 19 12 19 C 13.8 19 15.5 18.5 17 17.6",
+            VectorIcons.EyeHide,
             false, () => _onDisableToolbar?.Invoke());
         stackPanel.Children.Add(btnToolbarToggle);
 
         // The move button is highlighted and its tooltip changes while move mode is on.
         var btnMove = CreateToolbarIconButton(
-            "M 12 2 L 12 22 M 2 12 L 22 12 M 9 5 L 12 2 L 15 5 M 9 19 L 12 22 L 15 19 M 5 9 L 2 12 L 5 15 M 19 9 L 22 12 L 19 15",
+            VectorIcons.MoveDrag,
             isMoveMode ? "Зафиксировать положение" : "Переместить overlay",
             () => _onToggleMove?.Invoke(),
             isMoveMode);
         stackPanel.Children.Add(btnMove);
 
-        var btnClose = CreateToolbarIconButton("M 6 6 L 18 18 M 18 6 L 6 18", "Скрыть / Закрыть (Esc)", () => _onClose?.Invoke());
+        var btnClose = CreateToolbarIconButton(VectorIcons.Close, "Скрыть / Закрыть (Esc)", () => _onClose?.Invoke());
         stackPanel.Children.Add(btnClose);
 
         toolbarBg.Child = stackPanel;

@@ -301,7 +301,7 @@ namespace ScreenTranslator.UI
             iconBorder.SetResourceReference(Border.BackgroundProperty, "AccentBrush");
             // The app icon uses a fixed white brush instead of a theme resource, so it looks the
             // same in both themes, on top of the accent-coloured square.
-            var customIcon = VectorIcons.CreateColoredIcon("M 4 5 L 14 5 M 9 3 L 9 5 M 6 5 C 6 10 9.5 13.5 13.5 15 M 11.5 5 C 10.5 9.5 7.5 13 4 15 M 13 19 L 16.5 10 L 20 19 M 14.2 16.5 L 18.8 16.5", 14, Brushes.White, 1.75);
+            var customIcon = VectorIcons.CreateColoredIcon(VectorIcons.Translate, 14, Brushes.White, 1.75);
             customIcon.HorizontalAlignment = HorizontalAlignment.Center;
             customIcon.VerticalAlignment = VerticalAlignment.Center;
             iconBorder.Child = customIcon;
@@ -377,10 +377,9 @@ namespace ScreenTranslator.UI
             WindowChrome.SetIsHitTestVisibleInChrome(themeBtnBorder, true);
 
             // The starting icon is chosen from the saved theme. The click handler below and the
-            // theme dropdown on the Appearance page replace its geometry with the same two path
-            // strings whenever the theme changes, so those three places have to be changed
-            // together.
-            _themeToggleIcon = VectorIcons.CreateIcon(_settings.Current.Theme == AppTheme.Dark ? "M 12 7 A 5 5 0 1 0 12 17 A 5 5 0 1 0 12 7 Z M 12 2 L 12 4 M 12 20 L 12 22 M 4.9 4.9 L 6.3 6.3 M 17.7 17.7 L 19.1 19.1 M 2 12 L 4 12 M 20 12 L 22 12 M 4.9 19.1 L 6.3 17.7 M 17.7 6.3 L 19.1 4.9" : "M 20.5 14.5 A 8.5 8.5 0 0 1 9.5 3.5 A 8.5 8.5 0 1 0 20.5 14.5 Z", 15, "TextSecondaryBrush", 1.75);
+            // theme dropdown on the Appearance page replace its geometry with the same Sun and Moon
+            // icons whenever the theme changes.
+            _themeToggleIcon = VectorIcons.CreateIcon(_settings.Current.Theme == AppTheme.Dark ? VectorIcons.Sun : VectorIcons.Moon, 15, "TextSecondaryBrush", 1.75);
             _themeToggleIcon.HorizontalAlignment = HorizontalAlignment.Center;
             _themeToggleIcon.VerticalAlignment = VerticalAlignment.Center;
             themeBtnBorder.Child = _themeToggleIcon;
@@ -401,7 +400,7 @@ namespace ScreenTranslator.UI
                 _settings.Save();
                 ThemeManager.ApplyTheme(newTheme);
 
-                _themeToggleIcon.Data = System.Windows.Media.Geometry.Parse(newTheme == AppTheme.Dark ? "M 12 7 A 5 5 0 1 0 12 17 A 5 5 0 1 0 12 7 Z M 12 2 L 12 4 M 12 20 L 12 22 M 4.9 4.9 L 6.3 6.3 M 17.7 17.7 L 19.1 19.1 M 2 12 L 4 12 M 20 12 L 22 12 M 4.9 19.1 L 6.3 17.7 M 17.7 6.3 L 19.1 4.9" : "M 20.5 14.5 A 8.5 8.5 0 0 1 9.5 3.5 A 8.5 8.5 0 1 0 20.5 14.5 Z");
+                _themeToggleIcon.Data = System.Windows.Media.Geometry.Parse(newTheme == AppTheme.Dark ? VectorIcons.Sun : VectorIcons.Moon);
 
                 if (_activePageId == "appearance") SelectPage("appearance");
             };
@@ -409,14 +408,14 @@ namespace ScreenTranslator.UI
             btnStack.Children.Add(themeBtnBorder);
 
             // Кнопка свернуть
-            var minBtn = UiKit.CreateIconButton("M 5 12 L 19 12", "Свернуть окно", () => WindowState = WindowState.Minimized, 30);
+            var minBtn = UiKit.CreateIconButton(VectorIcons.Minimize, "Свернуть окно", () => WindowState = WindowState.Minimized, 30);
             WindowChrome.SetIsHitTestVisibleInChrome(minBtn, true);
             minBtn.Margin = new Thickness(0, 0, 4, 0);
             btnStack.Children.Add(minBtn);
 
             // Кнопка закрыть / свернуть в трей
             string closeTip = _settings.Current.MinimizeToTrayOnClose ? "Свернуть в системный трей" : "Закрыть приложение";
-            var closeBtn = UiKit.CreateIconButton("M 6 6 L 18 18 M 18 6 L 6 18", closeTip, () => Close(), 30);
+            var closeBtn = UiKit.CreateIconButton(VectorIcons.Close, closeTip, () => Close(), 30);
             WindowChrome.SetIsHitTestVisibleInChrome(closeBtn, true);
             btnStack.Children.Add(closeBtn);
 
@@ -465,13 +464,13 @@ namespace ScreenTranslator.UI
             // each id must match a case in SelectPage; otherwise clicking the button only restyles
             // the sidebar.
             _navItems.Clear();
-            AddNavItem(navStack, "home", "Главная", "M 3 10.5 L 12 3 L 21 10.5 M 5 9.5 L 5 20 L 19 20 L 19 9.5 M 9.5 20 L 9.5 14 L 14.5 14 L 14.5 20");
-            AddNavItem(navStack, "translation", "Перевод", "M 4 5 L 14 5 M 9 3 L 9 5 M 6 5 C 6 10 9.5 13.5 13.5 15 M 11.5 5 C 10.5 9.5 7.5 13 4 15 M 13 19 L 16.5 10 L 20 19 M 14.2 16.5 L 18.8 16.5");
-            AddNavItem(navStack, "hotkeys", "Горячие клавиши", "M 3 6 L 21 6 L 21 18 L 3 18 Z M 7 10 L 8 10 M 11.5 10 L 12.5 10 M 16 10 L 17 10 M 7 14 L 17 14");
-            AddNavItem(navStack, "appearance", "Внешний вид", "M 12 3 A 9 9 0 1 0 21 12 C 21 10.5 19.8 9.5 18.2 9.5 L 16 9.5 C 14.5 9.5 13.5 8.5 13.5 7 L 13.5 5 C 13.5 3.8 12.8 3 12 3 Z M 8 10 A 1 1 0 1 1 8 10.1 M 10 7 A 1 1 0 1 1 10 7.1 M 7.5 14 A 1 1 0 1 1 7.5 14.1");
-            AddNavItem(navStack, "performance", "Производительность", "M 13 2 L 4 14 L 11 14 L 10 22 L 20 10 L 13 10 Z");
-            AddNavItem(navStack, "general", "Общие настройки", "M 12 8.5 A 3.5 3.5 0 1 0 12 15.5 A 3.5 3.5 0 1 0 12 8.5 Z M 19.4 15 A 1.65 1.65 0 0 0 19.7 16.8 L 19.8 16.9 A 2 2 0 0 1 17 19.7 L 16.9 19.6 A 1.65 1.65 0 0 0 15.1 19.3 A 1.65 1.65 0 0 0 14 20.8 L 14 21 A 2 2 0 0 1 10 21 L 10 20.8 A 1.65 1.65 0 0 0 8.9 19.3 A 1.65 1.65 0 0 0 7.1 19.6 L 7 19.7 A 2 2 0 0 1 4.2 16.9 L 4.3 16.8 A 1.65 1.65 0 0 0 4.6 15 A 1.65 1.65 0 0 0 3.1 14 L 3 14 A 2 2 0 0 1 3 10 L 3.1 10 A 1.65 1.65 0 0 0 4.6 8.9 A 1.65 1.65 0 0 0 4.3 7.1 L 4.2 7 A 2 2 0 0 1 7 4.2 L 7.1 4.3 A 1.65 1.65 0 0 0 8.9 4.6 A 1.65 1.65 0 0 0 10 3.1 L 10 3 A 2 2 0 0 1 14 3 L 14 3.1 A 1.65 1.65 0 0 0 15.1 4.6 A 1.65 1.65 0 0 0 16.9 4.3 L 17 4.2 A 2 2 0 0 1 19.8 7 L 19.7 7.1 A 1.65 1.65 0 0 0 19.4 8.9 A 1.65 1.65 0 0 0 20.9 10 L 21 10 A 2 2 0 0 1 21 14 L 20.9 14 A 1.65 1.65 0 0 0 19.4 15 Z");
-            AddNavItem(navStack, "about", "О приложении", "M 12 3 A 9 9 0 1 0 12 21 A 9 9 0 1 0 12 3 Z M 12 11 L 12 16 M 12 8 L 12 8.1");
+            AddNavItem(navStack, "home", "Главная", VectorIcons.Home);
+            AddNavItem(navStack, "translation", "Перевод", VectorIcons.Translate);
+            AddNavItem(navStack, "hotkeys", "Горячие клавиши", VectorIcons.Hotkeys);
+            AddNavItem(navStack, "appearance", "Внешний вид", VectorIcons.Appearance);
+            AddNavItem(navStack, "performance", "Производительность", VectorIcons.Performance);
+            AddNavItem(navStack, "general", "Общие настройки", VectorIcons.Settings);
+            AddNavItem(navStack, "about", "О приложении", VectorIcons.Info);
 
             Grid.SetRow(navStack, 0);
             grid.Children.Add(navStack);
@@ -630,7 +629,7 @@ namespace ScreenTranslator.UI
             Grid.SetColumn(_notificationText, 0);
             grid.Children.Add(_notificationText);
 
-            var closeBtn = UiKit.CreateIconButton("M 6 6 L 18 18 M 18 6 L 6 18", "Скрыть уведомление", () => banner.Visibility = Visibility.Collapsed, 24);
+            var closeBtn = UiKit.CreateIconButton(VectorIcons.Close, "Скрыть уведомление", () => banner.Visibility = Visibility.Collapsed, 24);
             Grid.SetColumn(closeBtn, 1);
             grid.Children.Add(closeBtn);
 
@@ -765,7 +764,7 @@ namespace ScreenTranslator.UI
 
             // The label and icon depend on the paused state at build time. After toggling, the
             // page is rebuilt so that they switch.
-            var pauseBtn = UiKit.CreateSecondaryButton(_hotkeys.IsPaused ? "Возобновить работу" : "Приостановить", _hotkeys.IsPaused ? "M 7 4 L 19 12 L 7 20 Z" : "M 8 5 L 8 19 M 16 5 L 16 19", () =>
+            var pauseBtn = UiKit.CreateSecondaryButton(_hotkeys.IsPaused ? "Возобновить работу" : "Приостановить", _hotkeys.IsPaused ? VectorIcons.Play : VectorIcons.Pause, () =>
             {
                 _hotkeys.TogglePaused();
                 SelectPage("home");
@@ -792,7 +791,7 @@ namespace ScreenTranslator.UI
             langGrid.Children.Add(sourceSelect);
 
             // Swap Button
-            var swapBtn = UiKit.CreateIconButton("M 7 16 L 3 12 L 7 8 M 3 12 L 21 12 M 17 8 L 21 12 L 17 16", "Поменять языки местами", () =>
+            var swapBtn = UiKit.CreateIconButton(VectorIcons.Swap, "Поменять языки местами", () =>
             {
                 // Swaps the two language codes. The target list has no 'auto', so an automatic
                 // source becomes 'en' as the new target: source auto with target ru turns into
@@ -832,7 +831,7 @@ namespace ScreenTranslator.UI
             triggersGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
             triggersGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var cursorBtnCard = BuildQuickActionCard("Перевод под курсором", "Захватывает и автоматически расширяет область текста под указателем мыши.", _settings.Current.CursorHotkey.ToReadableString(), "M 5 3 L 19 11 L 12 13 L 15 20 L 12.5 21 L 9.5 14 L 5 18 Z", "Запустить перевод", async () =>
+            var cursorBtnCard = BuildQuickActionCard("Перевод под курсором", "Захватывает и автоматически расширяет область текста под указателем мыши.", _settings.Current.CursorHotkey.ToReadableString(), VectorIcons.CursorTarget, "Запустить перевод", async () =>
             {
                 // Minimises this window and waits 180 ms before asking the coordinator to
                 // translate under the cursor, giving the minimise time to take effect before the
@@ -844,7 +843,7 @@ namespace ScreenTranslator.UI
             Grid.SetColumn(cursorBtnCard, 0);
             triggersGrid.Children.Add(cursorBtnCard);
 
-            var regionBtnCard = BuildQuickActionCard("Выделить область", "Обведите любую часть экрана прямоугольником (игры, PDF, изображения).", _settings.Current.RegionHotkey.ToReadableString(), "M 4 8 L 4 4 L 8 4 M 16 4 L 20 4 L 20 8 M 20 16 L 20 20 L 16 20 M 8 20 L 4 20 L 4 16 M 9 9 L 15 9 L 15 15 L 9 15 Z", "Выделить область", () =>
+            var regionBtnCard = BuildQuickActionCard("Выделить область", "Обведите любую часть экрана прямоугольником (игры, PDF, изображения).", _settings.Current.RegionHotkey.ToReadableString(), VectorIcons.RegionSelect, "Выделить область", () =>
             {
                 // Hides the window instead of minimising it, then queues the region selection at
                 // ApplicationIdle priority. The dispatcher therefore finishes its higher-priority
@@ -857,7 +856,7 @@ namespace ScreenTranslator.UI
 
             // The button text is chosen from IsOverlayVisible when the page is built. The action
             // itself only asks the overlay service to toggle visibility.
-            var overlayBtnCard = BuildQuickActionCard("Управление Overlay", "Мгновенно скрыть или вернуть последний перевод поверх оригинала.", _settings.Current.ToggleOverlayHotkey.ToReadableString(), "M 2 12 C 4.5 7 8 4.5 12 4.5 C 16 4.5 19.5 7 22 12 C 19.5 17 16 19.5 12 19.5 C 8 19.5 4.5 17 2 12 Z M 12 9 A 3 3 0 1 0 12 15 A 3 3 0 1 0 12 9 Z", _overlay.IsOverlayVisible ? "Скрыть overlay" : "Показать overlay", () =>
+            var overlayBtnCard = BuildQuickActionCard("Управление Overlay", "Мгновенно скрыть или вернуть последний перевод поверх оригинала.", _settings.Current.ToggleOverlayHotkey.ToReadableString(), VectorIcons.EyeShow, _overlay.IsOverlayVisible ? "Скрыть overlay" : "Показать overlay", () =>
             {
                 _overlay.ToggleOverlayVisibility();
             });
@@ -902,7 +901,7 @@ namespace ScreenTranslator.UI
             // The clear button is added only when the coordinator holds at least one entry.
             if (_coordinator.History.Count > 0)
             {
-                var clearHistoryBtn = UiKit.CreateSecondaryButton("Очистить список", "M 4 7 L 20 7 M 9 7 L 9 4 L 15 4 L 15 7 M 6 7 L 7 20 L 17 20 L 18 7", () =>
+                var clearHistoryBtn = UiKit.CreateSecondaryButton("Очистить список", VectorIcons.Trash, () =>
                 {
                     _coordinator.ClearHistory();
                 });
@@ -1078,7 +1077,7 @@ namespace ScreenTranslator.UI
             // Clipboard.SetText can throw while another process holds the clipboard, and that
             // exception is ignored.
             string capturedTranslated = item.TranslatedText;
-            var copyBtn = UiKit.CreateIconButton("M 9 9 L 20 9 L 20 20 L 9 20 Z M 5 15 L 4 15 L 4 4 L 15 4 L 15 5", "Скопировать перевод", () =>
+            var copyBtn = UiKit.CreateIconButton(VectorIcons.Copy, "Скопировать перевод", () =>
             {
                 try { Clipboard.SetText(capturedTranslated); } catch { }
             }, 30);
@@ -1196,7 +1195,7 @@ namespace ScreenTranslator.UI
             // On failure, it shows the service's error message in the danger colour. The result
             // text block is captured by the handler, so it updates in place without rebuilding the
             // page.
-            var testBtn = UiKit.CreatePrimaryButton("Проверить перевод", "M 5 12.5 L 10 17.5 L 19 6.5", async () =>
+            var testBtn = UiKit.CreatePrimaryButton("Проверить перевод", VectorIcons.Check, async () =>
             {
                 testResultText.Text = "Выполняется тестовый запрос...";
                 var res = await _translator.TranslateAsync("Visual screen translation works accurately.", "en", _settings.Current.TargetLanguage, System.Threading.CancellationToken.None);
@@ -1306,7 +1305,7 @@ namespace ScreenTranslator.UI
             }), false));
 
             var actionsStack = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 0) };
-            actionsStack.Children.Add(UiKit.CreateSecondaryButton("Восстановить сочетания по умолчанию", "M 20 11 A 8 8 0 0 0 5.3 7.5 L 4 9 M 4 4 L 4 9 L 9 9 M 4 13 A 8 8 0 0 0 18.7 16.5 L 20 15 M 20 20 L 20 15 L 15 15", () =>
+            actionsStack.Children.Add(UiKit.CreateSecondaryButton("Восстановить сочетания по умолчанию", VectorIcons.Refresh, () =>
             {
                 // Restores Ctrl+Shift with T, A and H for cursor translation, region selection and
                 // the overlay toggle. It saves, re-registers all configured hotkeys so the new
@@ -1617,7 +1616,7 @@ namespace ScreenTranslator.UI
                 _settings.Current.ThemeName = val;
                 _settings.Save();
                 ThemeManager.ApplyTheme(_settings.Current.Theme);
-                _themeToggleIcon.Data = System.Windows.Media.Geometry.Parse(_settings.Current.Theme == AppTheme.Dark ? "M 12 7 A 5 5 0 1 0 12 17 A 5 5 0 1 0 12 7 Z M 12 2 L 12 4 M 12 20 L 12 22 M 4.9 4.9 L 6.3 6.3 M 17.7 17.7 L 19.1 19.1 M 2 12 L 4 12 M 20 12 L 22 12 M 4.9 19.1 L 6.3 17.7 M 17.7 6.3 L 19.1 4.9" : "M 20.5 14.5 A 8.5 8.5 0 0 1 9.5 3.5 A 8.5 8.5 0 1 0 20.5 14.5 Z");
+                _themeToggleIcon.Data = System.Windows.Media.Geometry.Parse(_settings.Current.Theme == AppTheme.Dark ? VectorIcons.Sun : VectorIcons.Moon);
                 SelectPage("appearance");
             }, 280)));
 
@@ -1881,7 +1880,7 @@ namespace ScreenTranslator.UI
             }, 220)));
 
             var actionStack = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
-            actionStack.Children.Add(UiKit.CreateSecondaryButton("Очистить кэш переводов", "M 4 7 L 20 7 M 9 7 L 9 4 L 15 4 L 15 7 M 6 7 L 7 20 L 17 20 L 18 7", () =>
+            actionStack.Children.Add(UiKit.CreateSecondaryButton("Очистить кэш переводов", VectorIcons.Trash, () =>
             {
                 // Clears the cache and rebuilds the page so that the counters show the emptied
                 // cache.
@@ -1991,7 +1990,7 @@ namespace ScreenTranslator.UI
             diagStack.Children.Add(textBoxBorder);
 
             var diagActions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
-            var refreshLogBtn = UiKit.CreateSecondaryButton("Обновить журнал", "M 20 11 A 8 8 0 0 0 5.3 7.5 L 4 9 M 4 4 L 4 9 L 9 9 M 4 13 A 8 8 0 0 0 18.7 16.5 L 20 15 M 20 20 L 20 15 L 15 15", () =>
+            var refreshLogBtn = UiKit.CreateSecondaryButton("Обновить журнал", VectorIcons.Refresh, () =>
             {
                 // Reloads the entries from the logger and scrolls to the end again. The page
                 // itself is not rebuilt.
