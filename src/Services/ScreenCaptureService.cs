@@ -130,7 +130,7 @@ namespace ScreenTranslator.Services
                             var h = new System.Windows.Interop.WindowInteropHelper(w).Handle;
                             // A window is skipped only when the affinity query succeeds and
                             // reports this exact value. A failed query still draws the window.
-                            if (h != System.IntPtr.Zero && NativeMethods.GetWindowDisplayAffinity(h, out uint affinity) && affinity == 0x11)
+                            if (h != System.IntPtr.Zero && NativeMethods.GetWindowDisplayAffinity(h, out uint affinity) && affinity == NativeMethods.WDA_EXCLUDEFROMCAPTURE)
                             {
                                 continue; // Окна, исключённые из захвата, пропускаются.
                             }
