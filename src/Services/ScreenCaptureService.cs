@@ -331,9 +331,6 @@ namespace ScreenTranslator.Services
                 byte medG = greenVals[midIdx];
                 byte medB = blueVals[midIdx];
 
-                // Стандартная яркость по медиане.
-                double medLuma = 0.2126 * medR + 0.7152 * medG + 0.0722 * medB;
-
                 // ── Этап 2: оптическая фильтрация и доминирующая дельта ──
                 byte dominantR = medR;
                 byte dominantG = medG;

@@ -51,7 +51,7 @@ namespace ScreenTranslator.Services
                 // LocalApplicationData. The folder name reuses the autostart value name.
                 string appDataDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), StartupValueName);
                 Directory.CreateDirectory(appDataDir);
-                _settingsFilePath = Path.Combine(appDataDir, $"settings.json");
+                _settingsFilePath = Path.Combine(appDataDir, "settings.json");
             }
             else
             {

@@ -394,7 +394,6 @@ namespace ScreenTranslator.Services
                         Rectangle lineBox = new Rectangle(lineX, lineY, Math.Max(8, lineRight - lineX), Math.Max(8, lineBottom - lineY));
                         Rectangle clampedLocal = Rectangle.Intersect(lineBox, new Rectangle(0, 0, bmp.Width, bmp.Height));
                         
-                        string txt = line.Text.Trim();
                         // Each line's style is sampled from its own clamped area of the original
                         // bitmap.
                         SampledRegionStyle lineStyle = ScreenCaptureService.SampleRegionStyle(bmp, clampedLocal);
@@ -404,7 +403,7 @@ namespace ScreenTranslator.Services
                         // 480).
                         var recognizedLine = new RecognizedTextLine
                         {
-                            Text = txt,
+                            Text = line.Text.Trim(),
                             BoundingBox = clampedLocal,
                             ScreenBoundingBox = new Rectangle(screenRect.Left + clampedLocal.Left, screenRect.Top + clampedLocal.Top, clampedLocal.Width, clampedLocal.Height),
                             Style = lineStyle,
@@ -852,8 +851,7 @@ namespace ScreenTranslator.Services
                 BitmapDecoder decoder = await BitmapDecoder.CreateAsync(ms.AsRandomAccessStream());
                 // The pixels are decoded into a separate SoftwareBitmap before the using block
                 // disposes the stream; the caller owns and disposes the returned bitmap.
-                SoftwareBitmap softwareBitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
-                return softwareBitmap;
+                return await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
             }
         }
     }

@@ -638,13 +638,13 @@ internal sealed class TranslationOverlayWindow : Window
                 return (
                     new SolidColorBrush(Color.FromArgb(userAlpha, 18, 22, 30)),
                     new SolidColorBrush(Color.FromRgb(241, 245, 249)),
-                    activeBorderBrush == Brushes.Transparent ? new SolidColorBrush(Color.FromArgb(90, 51, 65, 85)) : (Brush)activeBorderBrush
+                    activeBorderBrush == Brushes.Transparent ? new SolidColorBrush(Color.FromArgb(90, 51, 65, 85)) : activeBorderBrush
                 );
             case OverlayBackgroundMode.LightTranslucent:
                 return (
                     new SolidColorBrush(Color.FromArgb(userAlpha, 248, 250, 252)),
                     new SolidColorBrush(Color.FromRgb(15, 23, 42)),
-                    activeBorderBrush == Brushes.Transparent ? new SolidColorBrush(Color.FromArgb(110, 203, 213, 225)) : (Brush)activeBorderBrush
+                    activeBorderBrush == Brushes.Transparent ? new SolidColorBrush(Color.FromArgb(110, 203, 213, 225)) : activeBorderBrush
                 );
             case OverlayBackgroundMode.SolidDark:
                 return (

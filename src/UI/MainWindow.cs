@@ -566,19 +566,18 @@ namespace ScreenTranslator.UI
 
             btnBorder.Child = innerGrid;
 
-            string capturedId = id;
             // Hover repaints only inactive buttons. Moving the mouse onto or off the active button
             // therefore leaves the background that SelectPage gave it.
             btnBorder.MouseEnter += (s, e) =>
             {
-                if (_activePageId != capturedId)
+                if (_activePageId != id)
                 {
                     btnBorder.SetResourceReference(Border.BackgroundProperty, "CardHoverBrush");
                 }
             };
             btnBorder.MouseLeave += (s, e) =>
             {
-                if (_activePageId != capturedId)
+                if (_activePageId != id)
                 {
                     btnBorder.Background = Brushes.Transparent;
                 }
@@ -588,7 +587,7 @@ namespace ScreenTranslator.UI
             btnBorder.MouseLeftButtonDown += (s, e) =>
             {
                 e.Handled = true;
-                SelectPage(capturedId);
+                SelectPage(id);
             };
             btnBorder.MouseLeftButtonUp += (s, e) => e.Handled = true;
 
@@ -1073,13 +1072,11 @@ namespace ScreenTranslator.UI
             Grid.SetColumn(textStack, 0);
             grid.Children.Add(textStack);
 
-            // The copy handler captures the translated string rather than the entry.
             // Clipboard.SetText can throw while another process holds the clipboard, and that
             // exception is ignored.
-            string capturedTranslated = item.TranslatedText;
             var copyBtn = UiKit.CreateIconButton(VectorIcons.Copy, "Скопировать перевод", () =>
             {
-                try { Clipboard.SetText(capturedTranslated); } catch { }
+                try { Clipboard.SetText(item.TranslatedText); } catch { }
             }, 30);
             copyBtn.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetColumn(copyBtn, 1);

@@ -520,15 +520,12 @@ namespace ScreenTranslator.UI
                 itemBorder.MouseEnter += (s, e) => itemBorder.SetResourceReference(Border.BackgroundProperty, "CardHoverBrush");
                 itemBorder.MouseLeave += (s, e) => itemBorder.Background = Brushes.Transparent;
 
-                // Each item copies its own value before the handler is built, so the handler
-                // selects that item's value.
-                string capturedVal = opt.Value;
                 // Selecting updates the displayed label and closes the popup before calling
                 // onSelected. The callback fires even when the same value is picked again.
                 itemBorder.MouseLeftButtonDown += (s, e) =>
                 {
                     e.Handled = true;
-                    currentValue = capturedVal;
+                    currentValue = opt.Value;
                     UpdateSelectedText();
                     popup.IsOpen = false;
                     onSelected?.Invoke(currentValue);
