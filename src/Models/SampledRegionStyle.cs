@@ -21,8 +21,8 @@ namespace ScreenTranslator.Models
         /// <summary>
         /// Standard deviation of the sampled background luma.
         /// </summary>
-        public double BackgroundVariance { get; set; }
+        public double BackgroundStandardDeviation { get; set; }
 
-        public bool IsComplexBackground => BackgroundVariance > ComplexBackgroundThreshold;
+        public bool IsComplexBackground => BackgroundStandardDeviation > ComplexBackgroundThreshold;
     }
 }

@@ -369,15 +369,14 @@ namespace ScreenTranslator.Services
                     for (int i = 0; i < pureLumas.Count; i++) meanLuma += pureLumas[i];
                     meanLuma /= pureLumas.Count;
 
-                    double var = 0;
+                    double sumOfSquares = 0;
                     for (int i = 0; i < pureLumas.Count; i++)
                     {
                         double diff = pureLumas[i] - meanLuma;
-                        var += diff * diff;
+                        sumOfSquares += diff * diff;
                     }
-                    // This stores the population standard deviation of luma over the kept pixels,
-                    // not the squared variance.
-                    style.BackgroundVariance = System.Math.Sqrt(var / pureLumas.Count);
+                    // This stores the population standard deviation of luma over the kept pixels.
+                    style.BackgroundStandardDeviation = System.Math.Sqrt(sumOfSquares / pureLumas.Count);
                 }
                 else
                 {
@@ -387,15 +386,15 @@ namespace ScreenTranslator.Services
                     for (int i = 0; i < sampleData.Count; i++) meanLuma += sampleData[i].luma;
                     meanLuma /= sampleData.Count;
 
-                    double var = 0;
+                    double sumOfSquares = 0;
                     for (int i = 0; i < sampleData.Count; i++)
                     {
                         double diff = sampleData[i].luma - meanLuma;
-                        var += diff * diff;
+                        sumOfSquares += diff * diff;
                     }
                     // In this branch the spread covers all samples, including text pixels, so it
                     // is larger for busy regions.
-                    style.BackgroundVariance = System.Math.Sqrt(var / sampleData.Count);
+                    style.BackgroundStandardDeviation = System.Math.Sqrt(sumOfSquares / sampleData.Count);
                 }
 
                 System.Drawing.Color bg = System.Drawing.Color.FromArgb(dominantR, dominantG, dominantB);

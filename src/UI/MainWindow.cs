@@ -1377,11 +1377,11 @@ namespace ScreenTranslator.UI
 
             bool isRecording = false;
 
-            // Despite its name, this also stores keyboard combinations. It writes the modifiers
-            // and key code into the config, leaves recording mode, saves, re-registers every
-            // hotkey, and only then reads the label and status back, so the row shows whatever
-            // registration state that call left behind.
-            void ApplyMouseHotkey(uint mods, uint vk)
+            // Stores a keyboard combination or a mouse button. It writes the modifiers and key
+            // code into the config, leaves recording mode, saves, re-registers every hotkey, and
+            // only then reads the label and status back, so the row shows whatever registration
+            // state that call left behind.
+            void ApplyRecordedHotkey(uint mods, uint vk)
             {
                 config.Modifiers = mods;
                 config.VirtualKey = vk;
@@ -1430,13 +1430,13 @@ namespace ScreenTranslator.UI
                     if (e.ChangedButton == MouseButton.XButton1)
                     {
                         e.Handled = true;
-                        ApplyMouseHotkey(mods, 0x05); // Mouse4
+                        ApplyRecordedHotkey(mods, 0x05); // Mouse4
                         return;
                     }
                     if (e.ChangedButton == MouseButton.XButton2)
                     {
                         e.Handled = true;
-                        ApplyMouseHotkey(mods, 0x06); // Mouse5
+                        ApplyRecordedHotkey(mods, 0x06); // Mouse5
                         return;
                     }
                 }
@@ -1449,19 +1449,19 @@ namespace ScreenTranslator.UI
                     // Боковые кнопки мыши — назначаем напрямую
                     if (e.ChangedButton == MouseButton.XButton1)
                     {
-                        ApplyMouseHotkey(mods, 0x05); // Mouse4
+                        ApplyRecordedHotkey(mods, 0x05); // Mouse4
                         return;
                     }
                     if (e.ChangedButton == MouseButton.XButton2)
                     {
-                        ApplyMouseHotkey(mods, 0x06); // Mouse5
+                        ApplyRecordedHotkey(mods, 0x06); // Mouse5
                         return;
                     }
                     if (e.ChangedButton == MouseButton.Middle)
                     {
                         // The middle button is stored as code 0x04 and is accepted with or without
                         // modifiers.
-                        ApplyMouseHotkey(mods, 0x04);
+                        ApplyRecordedHotkey(mods, 0x04);
                         return;
                     }
                     if (e.ChangedButton == MouseButton.Right)
@@ -1473,7 +1473,7 @@ namespace ScreenTranslator.UI
                             ShowBanner("Для правой кнопки мыши (ПКМ) удерживайте Ctrl, Shift или Alt, либо используйте боковые кнопки Mouse4 / Mouse5.", true);
                             return;
                         }
-                        ApplyMouseHotkey(mods, 0x02);
+                        ApplyRecordedHotkey(mods, 0x02);
                         return;
                     }
                     // A left click while recording becomes the hotkey, as code 0x01, when a
@@ -1483,7 +1483,7 @@ namespace ScreenTranslator.UI
                     {
                         if (mods != 0)
                         {
-                            ApplyMouseHotkey(mods, 0x01);
+                            ApplyRecordedHotkey(mods, 0x01);
                         }
                         else
                         {
@@ -1564,13 +1564,13 @@ namespace ScreenTranslator.UI
                 // armed.
                 if (vk <= 0) return;
 
-                ApplyMouseHotkey(mods, (uint)vk);
+                ApplyRecordedHotkey(mods, (uint)vk);
             };
 
             rightStack.Children.Add(recorderBorder);
 
             // Кнопка быстрого назначения боковой кнопки Mouse4 (XButton1)
-            var mouse4Btn = UiKit.CreateSecondaryButton("Mouse4", null, () => ApplyMouseHotkey(0, 0x05));
+            var mouse4Btn = UiKit.CreateSecondaryButton("Mouse4", null, () => ApplyRecordedHotkey(0, 0x05));
             // The Mouse4 and Mouse5 buttons assign the side buttons with no modifiers, whatever
             // the recording state and whatever keys are held.
             mouse4Btn.Margin = new Thickness(6, 0, 0, 0);
@@ -1578,7 +1578,7 @@ namespace ScreenTranslator.UI
             rightStack.Children.Add(mouse4Btn);
 
             // Кнопка быстрого назначения боковой кнопки Mouse5 (XButton2)
-            var mouse5Btn = UiKit.CreateSecondaryButton("Mouse5", null, () => ApplyMouseHotkey(0, 0x06));
+            var mouse5Btn = UiKit.CreateSecondaryButton("Mouse5", null, () => ApplyRecordedHotkey(0, 0x06));
             mouse5Btn.Margin = new Thickness(4, 0, 0, 0);
             mouse5Btn.ToolTip = "Назначить боковую кнопку мыши Mouse5 (XButton2)";
             rightStack.Children.Add(mouse5Btn);

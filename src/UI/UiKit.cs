@@ -208,7 +208,7 @@ namespace ScreenTranslator.UI
         /// <summary>
         /// Creates a clean secondary button (bordered, subtle background).
         /// </summary>
-        public static Border CreateSecondaryButton(string label, string? iconGeometry, Action onClick, TextBlock? labelRefOut = null)
+        public static Border CreateSecondaryButton(string label, string? iconGeometry, Action onClick, TextBlock? labelBlock = null)
         {
             // Same click model as the primary button, but with a subtle border and an input-style
             // background.
@@ -237,10 +237,10 @@ namespace ScreenTranslator.UI
                 stack.Children.Add(iconPath);
             }
 
-            // When the caller passes labelRefOut, that TextBlock is configured and becomes the
+            // When the caller passes labelBlock, that TextBlock is configured and becomes the
             // button's label, so the caller can change its Text later. It must not already have a
             // parent, or WPF throws when it is added to the stack.
-            var textBlock = labelRefOut ?? new TextBlock();
+            var textBlock = labelBlock ?? new TextBlock();
             textBlock.Text = label;
             textBlock.FontSize = 12.5;
             textBlock.FontWeight = FontWeights.Medium;
