@@ -1,4 +1,3 @@
-// File: src/ScreenTranslator.Services/ScreenCaptureService.cs
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

@@ -1,4 +1,3 @@
-// File: src/ScreenTranslator.Services/SettingsService.cs
 using System;
 using System.Diagnostics;
 using System.IO;
